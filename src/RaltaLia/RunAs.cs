@@ -25,7 +25,7 @@ namespace RaltaLia
             string applicationName,
             string commandLine,
             uint creationFlags,
-            uint environment,
+            IntPtr environment,
             string currentDirectory,
             ref StartupInfo startupInfo,
             out ProcessInformation processInformation
@@ -88,7 +88,7 @@ namespace RaltaLia
             public int      flags;
             public UInt16   showWindow;
             public UInt16   reserved2;
-            public byte     reserved3;
+            public IntPtr   reserved3;
             public IntPtr   stdInput;
             public IntPtr   stdOutput;
             public IntPtr   stdError;
@@ -125,10 +125,11 @@ namespace RaltaLia
 
             // Initialize struct
             var info = new StartupInfo();
+            info.cb         = Marshal.SizeOf(info);
             info.reserved   = null;
-            info.flags      = info.flags & Startf_UseStdHandles;
-            info.stdOutput  = new IntPtr(StdOutputHandle);
-            info.stdError   = new IntPtr(StdErrorHandle);
+            info.flags      = info.flags | Startf_UseStdHandles;
+            info.stdOutput  = GetStdHandle(new IntPtr(StdOutputHandle));
+            info.stdError   = GetStdHandle(new IntPtr(StdErrorHandle));
             var pInfo       = new ProcessInformation();
 
             // Prepare variable
