@@ -144,7 +144,7 @@ namespace RaltaLia
             // Loop of analyze argument
             for(var i = 0; i < args.Length; i++)
             {
-                if(args[i].Length > 1 && args[i][0] == '/')
+                if(count == 0 && args[i].Length > 1 && args[i][0] == '/')
                 {
                     // Option
                     switch(args[i][1])

@@ -12,7 +12,7 @@ namespace RaltaLia.Tests
         static (string Output, int ExitCode, string Directory) Run(string lang, params string[] args)
         {
             var directory = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllText(Path.Combine(directory, "accounts"), "alice:wonderland\n");
+            File.WriteAllText(Path.Combine(directory, "accounts"), "alice:wonderland\nbob:turtle1\n");
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = directory };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RaltaLia.dll"));
             foreach (var arg in args) start.ArgumentList.Add(arg);
@@ -48,6 +48,9 @@ namespace RaltaLia.Tests
             Assert.Equal(0, exitCode);
             Assert.Equal($"alice\n{directory}\n", output);
 
+            // Switches of the command stay on its command line
+            Assert.Equal("/c ran\n", Run("en_US.UTF-8", "alice", "wonderland", "echo", "/c", "ran").Output);
+
             Assert.Equal("", Run("en_US.UTF-8", "alice", "wrong", "echo", "ran").Output);
         }
 
@@ -56,6 +59,8 @@ namespace RaltaLia.Tests
         {
             var password = Symmetrical.EncryptString("wonderland", "SHARED_KEY_PLACEHOLDER");
             Assert.Equal("ran\n", Run("en_US.UTF-8", "/e", "alice", password, "echo", "ran").Output);
+            // Base64 may begin with a slash: "turtle1" under the shared key
+            Assert.Equal("ran\n", Run("en_US.UTF-8", "/e", "bob", "/MCs5p+ku6Y=", "echo", "ran").Output);
         }
     }
 
