@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using BribeRo;
@@ -182,11 +183,13 @@ namespace RaltaLia
             // CreateProcessWithLogon
             try
             {
-                CreateProcessWithLogonW(user, domain, password, 1, null, argv, 0x00000000, 0x00000000000, curDir, ref info, out pInfo);
+                if (!CreateProcessWithLogonW(user, domain, password, 1, null, argv, 0x00000000, 0x00000000000, curDir, ref info, out pInfo))
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                Environment.ExitCode = 1;
             }
 
             // Close

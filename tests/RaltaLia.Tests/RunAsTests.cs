@@ -51,7 +51,10 @@ namespace RaltaLia.Tests
             // Switches of the command stay on its command line
             Assert.Equal("/c ran\n", Run("en_US.UTF-8", "alice", "wonderland", "echo", "/c", "ran").Output);
 
-            Assert.Equal("", Run("en_US.UTF-8", "alice", "wrong", "echo", "ran").Output);
+            var (failure, failureExit, _) = Run("en_US.UTF-8", "alice", "wrong", "echo", "ran");
+            Assert.NotEqual(0, failureExit);
+            Assert.Contains("1326", failure);
+            Assert.DoesNotContain("ran\n", failure);
         }
 
         [Fact]
