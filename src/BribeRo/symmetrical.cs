@@ -49,8 +49,8 @@ namespace BribeRo
             // 復号化
             byte[] encrypted = System.Convert.FromBase64String(str);
             MemoryStream ms = new MemoryStream(encrypted);
-            ICryptoTransform encryptor = des.CreateDecryptor();
-            CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Read);
+            ICryptoTransform decryptor = des.CreateDecryptor();
+            CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read);
             StreamReader reader = new StreamReader(cs, System.Text.Encoding.UTF8);
             string decrypted = reader.ReadToEnd();
             reader.Close();
